@@ -1,0 +1,7 @@
+namespace ZalsaTro
+{
+    public partial class AvgSpeedAns
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
