@@ -57,8 +57,7 @@ namespace ZalsaTro
             // "00:02:05".
             string jsonRequest = JsonConvert.SerializeObject(requestObject);
 
-            // No port is given, so HTTPS uses 443, the port the other pages name explicitly.
-            string wadlUrl = "https://soa-gateway.example/soa-infra/resources/D-lake/average_handling!1.0/AverageHandling";
+            string wadlUrl = ConfigurationManager.AppSettings["SoaGateway"] + "/soa-infra/resources/D-lake/average_handling!1.0/AverageHandling";
 
             using (var httpClient = new HttpClient())
             {

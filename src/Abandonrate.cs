@@ -53,7 +53,7 @@ namespace ZalsaTro
             var requestObject =new {records = agentDataList};
             string jsonRequest = JsonConvert.SerializeObject(requestObject);
 
-            string wadlUrl = "https://soa-gateway.example:443/soa-infra/resources/D-lake/abandon_rate!1.0/AndonRate";
+            string wadlUrl = ConfigurationManager.AppSettings["SoaGateway"] + "/soa-infra/resources/D-lake/abandon_rate!1.0/AndonRate";
 
             using (var httpClient = new HttpClient())
             {

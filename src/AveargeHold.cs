@@ -51,7 +51,7 @@ namespace ZalsaTro
             // seconds as "00:01:30".
             string jsonRequest = JsonConvert.SerializeObject(requestObject);
 
-            string wadlUrl = "https://soa-gateway.example:443/soa-infra/resources/D-lake/average_hold_time!1.0/AvarageHoldTime";
+            string wadlUrl = ConfigurationManager.AppSettings["SoaGateway"] + "/soa-infra/resources/D-lake/average_hold_time!1.0/AvarageHoldTime";
 
             using (var httpClient = new HttpClient())
             {

@@ -54,7 +54,7 @@ namespace ZalsaTro
             // Json.NET writes each TimeSpan as "hh:mm:ss", so 65 seconds is sent as "00:01:05".
             string jsonRequest = JsonConvert.SerializeObject(requestObject);
 
-            string wadlUrl = "https://soa-gateway.example:443/soa-infra/resources/D-lake/average_speed_of_answer!1.0/AverageSpeedOfAnswer";
+            string wadlUrl = ConfigurationManager.AppSettings["SoaGateway"] + "/soa-infra/resources/D-lake/average_speed_of_answer!1.0/AverageSpeedOfAnswer";
 
             using (var httpClient = new HttpClient())
             {
