@@ -43,5 +43,6 @@ static class GatewayStandIn
         }
     }
 
+    // "tds" runs the SQL Server stand-in; "gateway [user password]" runs this one.
     static Task Main(string[] args) => args[0] == "tds" ? SqlServerStandIn.Run() : Run(args.ElementAtOrDefault(1) ?? "<username>", args.ElementAtOrDefault(2) ?? "<password>");
 }

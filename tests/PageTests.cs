@@ -44,7 +44,7 @@ public class PageTests
     [Fact]
     public void RefusedCredentialsLogErrorWithEmptyBatchId()
     {
-        Sql("delete from ServiceLog where ReportType = 'Abandonrate'");
+        Clean("AbandonRate", "Abandonrate");
         Shell("kill $(cat run/gateway.pid) && ./start other secret");
         try
         {
@@ -54,13 +54,13 @@ public class PageTests
         finally
         {
             Shell("kill $(cat run/gateway.pid) && ./start");
-            Sql("delete from ServiceLog where ReportType = 'Abandonrate'");
+            Clean("AbandonRate", "Abandonrate");
         }
     }
 
     static void Run(string page, string table, string resource, string reportType, string[][] rows, string records)
     {
-        Sql($"delete from {table}; delete from ServiceLog where ReportType = '{reportType}'");
+        Clean(table, reportType);
         try
         {
             int width = rows[0].Length;
@@ -72,8 +72,14 @@ public class PageTests
         }
         finally
         {
-            Sql($"delete from {table}; delete from ServiceLog where ReportType = '{reportType}'");
+            Clean(table, reportType);
         }
+    }
+
+    static void Clean(string table, string reportType)
+    {
+        Sql($"delete from {table}");
+        Sql("delete from ServiceLog where ReportType = $1", reportType);
     }
 
     static void Request(string page)
