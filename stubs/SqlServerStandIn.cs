@@ -28,8 +28,9 @@ static class SqlServerStandIn
         {
             try
             {
-                while (await Receive(stream) is (byte type, byte[] message))
+                while (true) // until the client closes the connection, which ends the read with an IOException
                 {
+                    var (type, message) = await Receive(stream);
                     var output = new MemoryStream();
                     var w = new BinaryWriter(output, Encoding.Unicode);
                     if (type == 0x12) // PRELOGIN: VERSION and ENCRYPTION (not supported), then the terminator
@@ -61,20 +62,13 @@ static class SqlServerStandIn
         }
     }
 
-    static async Task<(byte, byte[])?> Receive(Stream stream)
+    static async Task<(byte, byte[])> Receive(Stream stream)
     {
         var message = new MemoryStream();
         var header = new byte[8];
         do
         {
-            try
-            {
-                await stream.ReadExactlyAsync(header);
-            }
-            catch (EndOfStreamException)
-            {
-                return null;
-            }
+            await stream.ReadExactlyAsync(header);
             var body = new byte[(header[2] << 8 | header[3]) - 8];
             await stream.ReadExactlyAsync(body);
             message.Write(body);
