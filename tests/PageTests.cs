@@ -67,6 +67,14 @@ public class PageTests
             Sql($"insert into {table} values " + string.Join(",", rows.Select((_, i) => "(" + string.Join(",", Enumerable.Range(i * width + 1, width).Select(n => "$" + n)) + ")")), rows.SelectMany(r => r).ToArray());
             Request(page);
             var (id, result) = LogRow(reportType);
+            // A page that closes its connection hands it back to the pool a moment after its insert, and the next request
+            // takes it again.
+            Thread.Sleep(300);
+            int connections = SiteConnections();
+            Sql("delete from ServiceLog where ReportType = $1", reportType);
+            Request(page);
+            LogRow(reportType);
+            Assert.True(SiteConnections() <= connections, $"{page} left its database connection open");
             Assert.Equal($"{rows.Length} records taken", result);
             Assert.Equal([resource, id, $$"""{"records":{{records}}}"""], File.ReadLines(Path.Combine(Root, "run/gateway/batches.log")).Select(l => l.Split('\t')).Single(f => f[1] == id));
         }
@@ -106,6 +114,11 @@ public class PageTests
             }
         }
         throw new TimeoutException($"no ServiceLog row for {reportType}");
+    }
+
+    static int SiteConnections()
+    {
+        return System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == 1433 && c.State == System.Net.NetworkInformation.TcpState.Established);
     }
 
     static void Sql(string sql, params string[] values)
