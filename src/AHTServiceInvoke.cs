@@ -26,7 +26,7 @@ namespace ZalsaTro
             using (conn)
             {
                 conn.Open();
-                // Each duration is truncated to whole seconds by time(0). Rows are posted in ascending
+                // Each duration is rounded to whole seconds by time(0). Rows are posted in ascending
                 // date order.
                 using (SqlCommand command = new SqlCommand("SELECT cast([Report_date] as datetime) as Report_date ,[AGENT_FULL_NAME] ,Account_Code,CAST([hold_Duration] AS time(0)) as hold_Duration ,CAST([talk_duration] AS time(0)) as talk_duration ,CAST([acw_Duration] AS time(0)) as acw_Duration FROM [ZENLANIA].[dbo].[Average_Handling_Time] order by cast([Report_date] as datetime) asc", conn))
                 {

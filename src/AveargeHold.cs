@@ -26,7 +26,7 @@ namespace ZalsaTro
             using (conn)
             {
                 conn.Open();
-                // time(0) truncates to whole seconds. Rows are posted oldest first.
+                // time(0) rounds to whole seconds. Rows are posted oldest first.
                 using (SqlCommand command = new SqlCommand("SELECT cast([Report_date] as datetime) as Report_date ,[Account_Code] ,CAST([Queue_Duration] AS time(0)) as Queue_Duration ,Call_Status FROM [ZENLANIA].[dbo].[AverageHoldTime] order by cast([Report_date] as datetime) asc", conn))
                 {
                     using (SqlDataReader reader = command.ExecuteReader())

@@ -26,7 +26,7 @@ namespace ZalsaTro
             using (conn)
             {
                 conn.Open();
-                // time(0) drops fractions of a second, so each duration is a whole number of seconds
+                // time(0) rounds off fractions of a second, so each duration is a whole number of seconds
                 // under 24 hours. Ordering by date posts the oldest rows first.
                 using (SqlCommand command = new SqlCommand("SELECT cast([Report_date] as datetime) as Report_date ,[Account_Code] ,CAST([Queue_Duration] AS time(0)) as Queue_Duration ,CAST([Agent_Ring_Duration] AS time(0)) as Agent_Ring_Duration,Call_Status FROM [ZENLANIA].[dbo].[Average_Speed_of_Answer] order by cast([Report_date] as datetime) asc", conn))
                 {
